@@ -1,0 +1,8 @@
+namespace Diagnostics.Models
+{
+	public interface IPropertyModel
+	{
+		string Name { get; }
+		string Value { get; }
+	}
+}

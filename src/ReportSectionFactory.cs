@@ -1,0 +1,9 @@
+namespace Diagnostics
+{
+    /// <summary>
+    /// Has no members, so instances carry no state or behavior.
+    /// </summary>
+    public class ReportSectionFactory
+    {
+    }
+}

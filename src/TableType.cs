@@ -1,0 +1,9 @@
+namespace Diagnostics
+{
+	public enum TableType
+	{
+		EntityProperties,
+		EntityList,
+		List
+	}
+}
