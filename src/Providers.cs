@@ -13,6 +13,7 @@ namespace Diagnostics
             new OSReporter( ),
             new ComputerReporter( ),
             new IXDEFENSoftwareReporter( ),
+            new IxdefenProductsReporter( ),
             new DotNetVersionsReporter( ),
             new CertificatesReporter( ),
             new DeviceFiltersReporter( ),

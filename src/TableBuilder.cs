@@ -143,7 +143,7 @@ namespace Diagnostics
                                                             .Where(p => p.CustomAttributes.Any(a => a.AttributeType == typeof(HeaderAttribute)));
 
                 // A header row is written only when the first entity row has bUseHeaders set.
-                // Headers show property names, not display names.
+                // Headers show the names the models give in [Header].
                 if(properties.Any( ) && _rows.OfType<IEntityTableModel>( ).Any( ) && _rows.OfType<IEntityTableModel>( ).First( ).bUseHeaders)
                 {
                     var headers = _parentNode.OwnerDocument.CreateElement( "thead" );
@@ -156,7 +156,7 @@ namespace Diagnostics
                     {
                         var cell = _parentNode.OwnerDocument.CreateElement( "th" );
                         headerRow.AppendChild( cell );
-                        cell.InnerHtml = property.Name;
+                        cell.InnerHtml = AttributeHelpers.GetHeaderName( property );
                     }
                 }
             }

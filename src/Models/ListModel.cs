@@ -3,10 +3,11 @@ using Diagnostics.Attributes;
 namespace Diagnostics.Models
 {
 	/// <summary>
-	/// No [Header] properties, so GetPropertyValues returns an empty list. bUseHeaders stays false.
+	/// One column, marked as PropertyModel marks its two. bUseHeaders stays false.
 	/// </summary>
 	internal class ListModel : BaseTableModel, IEntityTableModel
 	{
+		[Header("")]
 		public string Value { get; }
 
 		public bool bUseHeaders { get; }

@@ -8,8 +8,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Diagnostics.Models;
-using OWC.Helpers;
-using OWC.NativeIO;
+using IXDEFEN.Helpers;
+using IXDEFEN.NativeIO;
 
 namespace Diagnostics.Reporters
 {
@@ -296,7 +296,7 @@ namespace Diagnostics.Reporters
                     }
                     catch (Exception e)
                     {
-                        context.Log("Error processing MBR: " + e.Message);
+                        context.Log("Error processing GPT: " + e.Message);
                     }
 
                     try
@@ -306,7 +306,7 @@ namespace Diagnostics.Reporters
                     }
                     catch (Exception e)
                     {
-                        context.Log("Error processing MBR: " + e.Message);
+                        context.Log("Error processing APM: " + e.Message);
                     }
                 }
             }

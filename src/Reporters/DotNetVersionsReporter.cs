@@ -70,7 +70,7 @@ namespace Diagnostics.Reporters
                         {
                             if (fullKey != null)
                             {
-                                version = (string)fullKey.GetValue("Full", "");
+                                version = (string)fullKey.GetValue("Version", "");
                                 if (version?.Length > 0)
                                     allVersions.Add(version);
                             }

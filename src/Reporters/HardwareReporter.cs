@@ -7,7 +7,7 @@ using IXDEFEN.Devices.Serialization;
 namespace Diagnostics.Reporters
 {
     #region Reporter
-    [DisplayName("Harware")]
+    [DisplayName("Hardware")]
     class HardwareReporter : IReporter
     {
         #region IReporter

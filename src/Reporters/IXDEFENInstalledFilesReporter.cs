@@ -11,6 +11,15 @@ namespace Diagnostics.Reporters
     [DisplayName("IXDEFEN Installed Files")]
     class IXDEFENInstalledFilesReporter : IReporter
     {
+        /// <summary>
+        /// The driver files under System32\drivers; ServiceRegistrationReporter reads their
+        /// service keys.
+        /// </summary>
+        internal static readonly string[] DriverNames =
+        {
+            "MDFSYSNT.SYS", "MDPMGRNT.SYS", "MDRAID.SYS", "MDMOUNT.SYS", "MDDISK.SYS", "MDAPFS.SYS", "MDHFS.SYS", "SOFTRAID.SYS", "SRDISK.SYS", @"IXDEFENVirtualDisk.sys"
+        };
+
         public void Report(ReporterContext context)
         {
             var modelsProperty = new List<IEntityTableModel>();
@@ -51,13 +60,9 @@ namespace Diagnostics.Reporters
             }
 
             // Log driver files
-            var driverNames = new[]
-            {
-                "MDFSYSNT.SYS", "MDPMGRNT.SYS", "MDRAID.SYS", "MDMOUNT.SYS", "MDDISK.SYS", "MDAPFS.SYS", "MDHFS.SYS", "SOFTRAID.SYS", "SRDISK.SYS", @"IXDEFENVirtualDisk.sys"
-            };
             // Each driver file is checked on its own. A missing one adds no row, because LogItem
             // ignores paths that are not files.
-            foreach (string driverName in driverNames)
+            foreach (string driverName in DriverNames)
             {
                 string driverFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.System);
                 string driverPath = Path.Combine(driverFolder, "drivers", driverName);

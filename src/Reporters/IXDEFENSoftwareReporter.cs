@@ -45,7 +45,7 @@ namespace Diagnostics.Reporters
                     string upgradeCode = product.Key;
                     // RelatedProducts lists the installed product codes that share this upgrade
                     // code. An empty list means the family is not installed.
-                    var influencingProducts = relatedProducts.RelatedProducts[upgradeCode];
+                    var influencingProducts = relatedProducts.get_RelatedProducts(upgradeCode);
                     if (influencingProducts.Count > 0)
                     {
                         // This counts families found, not individual products.
@@ -57,12 +57,12 @@ namespace Diagnostics.Reporters
                             // failure for a whole upgrade code.
                             try
                             {
-                                var name = relatedProducts.ProductInfo[possibleProductCode, "ProductName"];
+                                var name = relatedProducts[possibleProductCode, "ProductName"];
                                 // The names collected here feed the summary row, sorted
                                 // alphabetically and joined with commas.
                                 productNames.Add(name);
-                                modelsProperty.Add(new IXDEFENSoftwareModel(name, relatedProducts.ProductInfo[possibleProductCode, "VersionString"],
-                                    relatedProducts.ProductInfo[possibleProductCode, "InstallDate"], possibleProductCode));
+                                modelsProperty.Add(new IXDEFENSoftwareModel(name, relatedProducts[possibleProductCode, "VersionString"],
+                                    relatedProducts[possibleProductCode, "InstallDate"], possibleProductCode));
                             }
                             catch (Exception ex)
                             {

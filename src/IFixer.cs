@@ -1,0 +1,9 @@
+namespace Diagnostics
+{
+    /// <summary>
+    /// The type of Providers.Fixers. Nothing calls a member of it yet.
+    /// </summary>
+    interface IFixer
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace IXDEFEN.Core
+{
+    public interface IStartable
+    {
+        void Start( );
+    }
+}
