@@ -22,7 +22,11 @@ namespace Diagnostics.Tests
         static Sandbox()
         {
             // Mono reads it when the process first touches the registry; HKLM and HKCR live there.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "Diagnostics.Tests-" + Guid.NewGuid()));
+            // What an earlier run left in it goes first.
+            var registry = Path.Combine(Path.GetTempPath(), "Diagnostics.Tests-registry");
+            if (Directory.Exists(registry))
+                Directory.Delete(registry, true);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
         }
 
         readonly Dictionary<string, string> _environment = new[] { "WMI_REPOSITORY", "XDG_DATA_HOME", "MONO_EVENTLOG_TYPE", "PATH" }
@@ -86,15 +90,15 @@ namespace Diagnostics.Tests
         /// <summary>Creates the key; the first part of its path that did not exist is deleted at the end.</summary>
         public RegistryKey Key(RegistryKey hive, string path)
         {
+            // Mono opens HKCU\Software even where it is missing, so the parent's list decides.
             var parts = path.Split('\\');
-            for (int i = 1; i <= parts.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                var prefix = string.Join("\\", parts.Take(i));
-                using (var existing = hive.OpenSubKey(prefix))
+                using (var parent = hive.OpenSubKey(string.Join("\\", parts.Take(i))))
                 {
-                    if (existing == null)
+                    if (!parent.GetSubKeyNames().Contains(parts[i], StringComparer.OrdinalIgnoreCase))
                     {
-                        _createdKeys.Add((hive, prefix));
+                        _createdKeys.Add((hive, string.Join("\\", parts.Take(i + 1))));
                         break;
                     }
                 }
