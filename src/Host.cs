@@ -76,15 +76,15 @@ namespace Diagnostics
 
                     string name = DisplayNameHelper.GetDisplayName( Providers.Reporters[i].GetType( ) );
 
-                    // This is the fraction done before this reporter starts. With 27 reporters the
-                    // last one reports 26/27 ≈ 0.963, and only the finally block sends 1.
+                    // This is the fraction done before this reporter starts. With 28 reporters the
+                    // last one reports 27/28 ≈ 0.964, and only the finally block sends 1.
                     double progress = (double) i / Providers.Reporters.Length;
                     progressCallback?.Invoke( name, progress );
 
                     try
                     {
-                        // Each reporter step lasts at least 73 ms, even when it throws. For 27
-                        // reporters that is at least about 1.97 s.
+                        // Each reporter step lasts at least 73 ms, even when it throws. For 28
+                        // reporters that is at least about 2.04 s.
                         using( new EnsureDuration( TimeSpan.FromSeconds( 0.073 ) ) )
                         {
                             reporter.Report( context );
