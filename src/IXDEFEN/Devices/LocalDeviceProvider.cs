@@ -20,8 +20,6 @@ namespace IXDEFEN.Devices
 
         void IStartable.Start( )
         {
-            _devices.Clear( );
-
             using( var searcher = new ManagementObjectSearcher( "SELECT * FROM Win32_DiskDrive" ) )
             using( var drives = searcher.Get( ) )
             {
