@@ -246,9 +246,8 @@ namespace Diagnostics.Reporters
 
             // Some properties are arrays
             var uint16Array = propertyData as ushort[];
-            // UInt16 arrays are concatenated with no separator, e.g. {3, 4} becomes "34".
             if (uint16Array != null)
-                return string.Join("", uint16Array);
+                return string.Join(", ", uint16Array);
 
             var stringArray = propertyData as string[];
             if (stringArray != null)
@@ -886,7 +885,7 @@ namespace Diagnostics.Reporters
             }
             catch (Exception e)
             {
-                context.Log("Error processing MBR: " + e.Message);
+                context.Log("Error processing GPT: " + e.Message);
                 return "";
             }
         }

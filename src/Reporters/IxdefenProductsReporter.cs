@@ -41,13 +41,13 @@ namespace Diagnostics.Reporters
 
         /// <summary>
         /// Maps Windows Installer install-state codes to text, e.g. 5 gives "Installed". Any other
-        /// code, or a value not boxed as an int, gives "".
+        /// code, or a value not boxed as an Int16 (WMI's sint16), gives "".
         /// </summary>
         private static string ConvertInstallState(object stateId)
         {
-            if (stateId is int)
+            if (stateId is short)
             {
-                switch ((int)stateId)
+                switch ((short)stateId)
                 {
                     case -6:
                         return "Bad Configuration";

@@ -49,7 +49,7 @@ namespace Diagnostics.Tests
             File.WriteAllBytes(path, image);
             sandbox.Wmi(
                 Instance("Win32_DiskDrive", "Index:UInt32=0", "DeviceID:String=" + path, "Size:UInt64=65536", "Model:String=Test Disk",
-                         "Status:String=OK", "Caption:String=Test Disk", "BytesPerSector:UInt32=512"),
+                         "Status:String=OK", "Caption:String=Test Disk", "BytesPerSector:UInt32=512", "Capabilities:UInt16[]=3,4,10"),
                 Instance("Win32_DiskPartition", "Index:UInt32=0", "DiskIndex:UInt32=0", "DeviceID:String=Disk #0, Partition #0",
                          "Caption:String=Disk #0, Partition #0", "Size:UInt64=16384"),
                 Instance("Win32_LogicalDisk", "DeviceID:String=E:", "Name:String=E:", "FileSystem:String=NTFS", "VolumeName:String=Data", "Size:UInt64=16384"),
@@ -85,6 +85,7 @@ namespace Diagnostics.Tests
                 Assert.Equal(new[] { "Partition 0", "16 KB", " (Windows Basic data partition)" }, rows[1]);
                 Assert.Equal(new[] { "Volume", "16 KB", "E: (NTFS, \"Data\")" }, rows[2]);
                 Assert.Equal(new[] { "Disks", "Disk 0, 64 KB, Test Disk, Status: OK" }, Rows(Tables(report, "summary")[0])[0]);
+                Assert.Contains(new[] { "Capabilities", "3, 4, 10" }, Rows(Tables(report, "DiskReporter").Single(table => Caption(table) == "Test Disk")));
                 Assert.Contains(Log(report), line => line.StartsWith("Error WriteCache: "));
             }
         }

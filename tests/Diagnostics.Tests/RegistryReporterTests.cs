@@ -50,12 +50,15 @@ namespace Diagnostics.Tests
             using (var sandbox = new Sandbox())
             {
                 using (var key = sandbox.Key(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                {
                     key.SetValue("RegisteredOwner", "Ada");
+                    key.SetValue("DigitalProductId", new byte[] { 1, 23 });
+                }
 
                 sandbox.Run(new SystemRegistrationReporter());
 
                 AssertTable(Tables(sandbox.Save(), "SystemRegistrationReporter").Single(), "CurrentVersion",
-                            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT", new[] { "RegisteredOwner", "Ada" });
+                            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT", new[] { "RegisteredOwner", "Ada" }, new[] { "DigitalProductId", "1, 23" });
             }
         }
 

@@ -79,12 +79,14 @@ namespace Diagnostics.Tests
         public void Wmi(params string[] instances) =>
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Write("wmi.xml", "<repository>" + string.Concat(instances) + "</repository>"));
 
-        /// <summary>An instance element; each property is "Name:Type=value".</summary>
+        /// <summary>An instance element; each property is "Name:Type=value", an array's items split by commas.</summary>
         public static string Instance(string className, params string[] properties) =>
             $"<instance class='{className}'>" + string.Concat(properties.Select(property =>
             {
                 var nameType = property.Substring(0, property.IndexOf('=')).Split(':');
-                return $"<property name='{nameType[0]}' type='{nameType[1]}'>{WebUtility.HtmlEncode(property.Substring(property.IndexOf('=') + 1))}</property>";
+                var value = property.Substring(property.IndexOf('=') + 1);
+                var text = nameType[1].EndsWith("[]") ? string.Concat(value.Split(',').Select(item => $"<item>{item}</item>")) : WebUtility.HtmlEncode(value);
+                return $"<property name='{nameType[0]}' type='{nameType[1]}'>{text}</property>";
             })) + "</instance>";
 
         /// <summary>Creates the key; the first part of its path that did not exist is deleted at the end.</summary>

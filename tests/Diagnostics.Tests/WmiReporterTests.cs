@@ -49,7 +49,7 @@ namespace Diagnostics.Tests
             {
                 string Product(string code, string vendor, int state, params string[] more) =>
                     Instance("Win32_Product", new[] { "IdentifyingNumber:String=" + code, "Caption:String=Product " + code, "Version:String=1.0",
-                                                      "Vendor:String=" + vendor, "Language:String=1033", "InstallState:Int32=" + state,
+                                                      "Vendor:String=" + vendor, "Language:String=1033", "InstallState:Int16=" + state,
                                                       "InstallSource:String=D:\\", "InstallDate:String=20240102", "LocalPackage:String=C:\\a.msi" }.Concat(more).ToArray());
                 sandbox.Wmi(Product("{A}", "IXDEFEN", 5, "InstallLocation:String=C:\\Program Files\\A\\"),
                             Product("{B}", "Other", 5),

@@ -156,14 +156,13 @@ namespace Diagnostics.Reporters.Helpers
 			{
 				return string.Join(", ", entries);
 			}
-			// Numeric arrays are concatenated with no separator, e.g. bytes {1, 23} give "123".
 			if (value is ushort[] wEntries)
 			{
-				return string.Join("", wEntries);
+				return string.Join(", ", wEntries);
 			}
 			if (value is byte[] bEntries)
 			{
-				return string.Join("", bEntries);
+				return string.Join(", ", bEntries);
 			}
 			return value.ToString();
 		}
