@@ -84,8 +84,8 @@ namespace Diagnostics.Tests
             $"<instance class='{className}'>" + string.Concat(properties.Select(property =>
             {
                 var nameType = property.Substring(0, property.IndexOf('=')).Split(':');
-                var value = property.Substring(property.IndexOf('=') + 1);
-                var text = nameType[1].EndsWith("[]") ? string.Concat(value.Split(',').Select(item => $"<item>{item}</item>")) : WebUtility.HtmlEncode(value);
+                var value = WebUtility.HtmlEncode(property.Substring(property.IndexOf('=') + 1));
+                var text = nameType[1].EndsWith("[]") ? string.Concat(value.Split(',').Select(item => $"<item>{item}</item>")) : value;
                 return $"<property name='{nameType[0]}' type='{nameType[1]}'>{text}</property>";
             })) + "</instance>";
 
