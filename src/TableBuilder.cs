@@ -89,9 +89,10 @@ namespace Diagnostics
                 // here.
                 _rows.Add( (TRow)(object)new PropertyModel( values[0].ToString(), values[1].ToString() ) );
             }
-            else if(_tableType == TableType.EntityList && values.Length == _rows.GetType( ).GetProperties( ).Length)
+            else if(_tableType == TableType.EntityList && values.Length == (_rows.FirstOrDefault( )?.GetType( ) ?? typeof(TRow)).GetProperties( ).Count( p => p.CustomAttributes.Any( a => a.AttributeType == typeof(HeaderAttribute) ) ))
             {
-                _rows.Add( (TRow)(IEntityTableModel)values.ToList( ) );
+                // The values go to the constructor of the first row's type, in header order.
+                _rows.Add( (TRow)Activator.CreateInstance( _rows.FirstOrDefault( )?.GetType( ) ?? typeof(TRow), values ) );
             }
             else if(_tableType == TableType.List && values.Length == 1)
             {
@@ -214,12 +215,13 @@ namespace Diagnostics
 
                         try
                         {
-                            // The value's string form must match this invariant-culture pattern
-                            // exactly. Output drops the seconds and keeps two year digits.
+                            // The value's string form must match the current culture's general
+                            // pattern, as DateTime.ToString gives it. Output drops the seconds and
+                            // keeps two year digits.
                             DateTime dateTimeDisplayObject = DateTime.ParseExact(
                                                                               propertyInfo.GetValue( row ).ToString( ),
-                                                                              "M/d/yyyy h:mm:ss tt",
-                                                                              CultureInfo.InvariantCulture
+                                                                              "G",
+                                                                              CultureInfo.CurrentCulture
                                                                              );
 
                             return dateTimeDisplayObject.ToString( "MM/dd/yy hh:mm tt" );
@@ -376,7 +378,7 @@ namespace Diagnostics
         public xTableBuilder AddRow( params object[] values )
         {
             // For 1 header and 2 values the message reads "1 header defined, 2 values provided."
-            if(_tableType == TableType.EntityList && values.Count( ) != Enumerable.Count( ColumnHeaders ))
+            if(_tableType == TableType.EntityList && ColumnHeaders != null && values.Count( ) != Enumerable.Count( ColumnHeaders ))
             {
                 string headerName = Enumerable.Count( ColumnHeaders ) == 1 ? "header" : "headers";
                 string valueName  = values.Length == 1 ? "value" : "values";

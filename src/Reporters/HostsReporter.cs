@@ -18,9 +18,9 @@ namespace Diagnostics.Reporters
             var fileLines = File.ReadAllLines(hostsFilePath);
             foreach (var line in fileLines)
             {
-                if (!line.StartsWith("#") && !string.IsNullOrWhiteSpace(line))
+                if (!line.TrimStart().StartsWith("#") && !string.IsNullOrWhiteSpace(line))
                 {
-                    var lineSplit = line.Split(' ');
+                    var lineSplit = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     tableBuilder.AddRow(lineSplit.First(), lineSplit.Last());
                 }
             }

@@ -106,6 +106,13 @@ namespace Diagnostics.Tests
             var table = node.SelectSingleNode("table");
             Assert.Equal(new[] { "Name", "Version", "User" }, table.SelectNodes("thead/tr/th").Select(th => th.InnerText));
             Assert.Equal(new[] { new[] { "Alpha", "1.0", "All users" }, new[] { "Beta", "2.0", "Current user" } }, Rows(table));
+
+            // Entity rows given as values: without headers, and after a first typed row.
+            new xTableBuilder(node, TableType.EntityList).AddRow("Gamma", "3.0").Build();
+            new TableBuilder<IEntityTableModel>(node, new IEntityTableModel[] { new InstalledProgramModel("Alpha", "1.0", "All users") }).AddRow("Beta", "2.0", "Current user").Build();
+            var tables = node.SelectNodes("table");
+            Assert.Equal(new[] { new[] { "Gamma", "3.0" } }, Rows(tables[1]));
+            Assert.Equal(new[] { new[] { "Alpha", "1.0", "All users" }, new[] { "Beta", "2.0", "Current user" } }, Rows(tables[2]));
         }
     }
 }
