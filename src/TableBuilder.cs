@@ -83,16 +83,19 @@ namespace Diagnostics
         /// </summary>
         public TableBuilder<TRow> AddRow( params object[] values )
         {
+            // Entity rows take the first row's type, as Build does, or else TRow.
+            Type rowType = _rows.FirstOrDefault( )?.GetType( ) ?? typeof(TRow);
+
             if(_tableType == TableType.EntityProperties && values.Length == 2)
             {
                 // The two values become name and value through ToString, so a null value throws
                 // here.
                 _rows.Add( (TRow)(object)new PropertyModel( values[0].ToString(), values[1].ToString() ) );
             }
-            else if(_tableType == TableType.EntityList && values.Length == (_rows.FirstOrDefault( )?.GetType( ) ?? typeof(TRow)).GetProperties( ).Count( p => p.CustomAttributes.Any( a => a.AttributeType == typeof(HeaderAttribute) ) ))
+            else if(_tableType == TableType.EntityList && values.Length == rowType.GetProperties( ).Count( p => p.CustomAttributes.Any( a => a.AttributeType == typeof(HeaderAttribute) ) ))
             {
-                // The values go to the constructor of the first row's type, in header order.
-                _rows.Add( (TRow)Activator.CreateInstance( _rows.FirstOrDefault( )?.GetType( ) ?? typeof(TRow), values ) );
+                // The values go to the row type's constructor, in header order.
+                _rows.Add( (TRow)Activator.CreateInstance( rowType, values ) );
             }
             else if(_tableType == TableType.List && values.Length == 1)
             {
