@@ -5,9 +5,9 @@ namespace Diagnostics.Attributes
 	[AttributeUsage(AttributeTargets.Property)]
 	internal class TextAlignAttribute : Attribute, IStyle
 	{
-		private readonly string _aligntLeft = "text-align: left;";
-		private readonly string _aligntCenter = "text-align: center;";
-		private readonly string _aligntRight = "text-align: right;";
+		private readonly string _alignLeft = "text-align: left;";
+		private readonly string _alignCenter = "text-align: center;";
+		private readonly string _alignRight = "text-align: right;";
 
 		public string CSS { get; }
 
@@ -17,16 +17,16 @@ namespace Diagnostics.Attributes
 			switch (textAlignment)
 			{
 				case TextAlignment.Left:
-					CSS = _aligntLeft;
+					CSS = _alignLeft;
 					break;
 				case TextAlignment.Right:
-					CSS = _aligntRight;
+					CSS = _alignRight;
 					break;
 				case TextAlignment.Center:
-					CSS = _aligntCenter;
+					CSS = _alignCenter;
 					break;
 				default:
-					CSS = _aligntLeft;
+					CSS = _alignLeft;
 					break;
 			}
 		}

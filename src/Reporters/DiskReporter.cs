@@ -416,15 +416,15 @@ namespace Diagnostics.Reporters
                             layout.WriteLine("\tStarting sector: {0} (0x{0:X08})", partitionBlockStart);
                             layout.WriteLine("\tNumber of sectors: {0} (0x{0:X08})", partitionBlocks);
 
-                            string partitionVolumenName = Encoding.UTF8.GetString(RawBlock1, RawBlock0PartitionIndex + 16, 32);
-                            int partitionVolumenNameTrueLength = partitionVolumenName.Length;
+                            string partitionName = Encoding.UTF8.GetString(RawBlock1, RawBlock0PartitionIndex + 16, 32);
+                            int partitionNameTrueLength = partitionName.Length;
 
-                            while (partitionVolumenNameTrueLength > 0 && partitionVolumenName[partitionVolumenNameTrueLength - 1] == 0)
-                                partitionVolumenNameTrueLength--;
+                            while (partitionNameTrueLength > 0 && partitionName[partitionNameTrueLength - 1] == 0)
+                                partitionNameTrueLength--;
 
-                            partitionVolumenName = partitionVolumenName.Substring(0, partitionVolumenNameTrueLength);
+                            partitionName = partitionName.Substring(0, partitionNameTrueLength);
 
-                            layout.WriteLine("\tName: {0}", partitionVolumenName);
+                            layout.WriteLine("\tName: {0}", partitionName);
 
                             OutputRaw(context, diskStream, "partition", $"APM {i}", partitionOffset, partitionSize, null, diskOutputFolder);
                         }
@@ -697,20 +697,20 @@ namespace Diagnostics.Reporters
                 layout.WriteLine("\tAttributes: 0x{0:X016}", attributes);
 
                 // The name is 72 bytes of UTF-16LE, or 36 characters, cut at the first NUL.
-                string partitionVolumenName = Encoding.Unicode.GetString(rawPartitionEntries, offset + 56, 72);
-                int partitionVolumenNameTrueLength = 0;
+                string partitionName = Encoding.Unicode.GetString(rawPartitionEntries, offset + 56, 72);
+                int partitionNameTrueLength = 0;
 
-                while (partitionVolumenNameTrueLength < partitionVolumenName.Length)
+                while (partitionNameTrueLength < partitionName.Length)
                 {
-                    if (partitionVolumenName[partitionVolumenNameTrueLength] == 0)
+                    if (partitionName[partitionNameTrueLength] == 0)
                         break;
 
-                    partitionVolumenNameTrueLength++;
+                    partitionNameTrueLength++;
                 }
 
-                partitionVolumenName = partitionVolumenName.Substring(0, partitionVolumenNameTrueLength);
+                partitionName = partitionName.Substring(0, partitionNameTrueLength);
 
-                layout.WriteLine("\tName: {0}", partitionVolumenName);
+                layout.WriteLine("\tName: {0}", partitionName);
 
                 int? minimumSize = null;
 

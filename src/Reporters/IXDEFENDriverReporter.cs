@@ -39,11 +39,11 @@ namespace Diagnostics.Reporters
 
                 // GetFileVersion returns null for a missing file, shown as "Not found", and "" for
                 // a file with no version resource.
-                var versionstring = GetFileVersion(driverPath) ?? "Not found";
+                var versionString = GetFileVersion(driverPath) ?? "Not found";
                 modelsProperty.Add(new DriverTableModel(
                     driverToQuery.Key,
                     driverToQuery.Value[0],
-                    versionstring,
+                    versionString,
                     IsDriverRunning(driverToQuery.Value[1])));
 
                 // Summary row
@@ -52,7 +52,7 @@ namespace Diagnostics.Reporters
                     // Only drivers present on disk get a summary row. Last() is the model added
                     // just above for this same driver.
                     context.SummaryTable.AddRow(driverToQuery.Key, string.Join(", ",
-                        "Version: " + versionstring,
+                        "Version: " + versionString,
                         modelsProperty.Last().Started ?? ""));
                 }
             }
