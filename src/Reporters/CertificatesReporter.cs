@@ -31,7 +31,7 @@ namespace Diagnostics.Reporters
         private static void ReportCertificates(ReporterContext context, List<StoreName> storeNames)
         {
             var tables = new List<TableBuilder<IEntityTableModel>>();
-            var properties = new List<TableBuilder<IPropertyModel>>();
+            var detailsTables = new List<TableBuilder<IPropertyModel>>();
             foreach (var store in storeNames)
             {
                 var x509Store = new X509Store(store, StoreLocation.LocalMachine);
@@ -57,7 +57,7 @@ namespace Diagnostics.Reporters
 
                     foreach (var cert in certificates)
                     {
-                        var x = context.CreatePropertyTableBuilder()
+                        var detailsTable = context.CreatePropertyTableBuilder()
                             .AddRow("Name", cert.FriendlyName)
                             .AddRow("Subject", cert.Subject)
                             .AddRow("Issuer", cert.Issuer)
@@ -71,10 +71,10 @@ namespace Diagnostics.Reporters
                         // detail table gets the caption.
                         if (cert == certificates.First())
                         {
-                            x.SetCaption($"{store.ToString()} Details");
+                            detailsTable.SetCaption($"{store.ToString()} Details");
                         }
 
-                        properties.Add(x);
+                        detailsTables.Add(detailsTable);
                     }
                 }
                 finally
@@ -88,7 +88,7 @@ namespace Diagnostics.Reporters
                 table.Build();
             }
 
-            foreach (var table in properties)
+            foreach (var table in detailsTables)
             {
                 table.Build();
             }

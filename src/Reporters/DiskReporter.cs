@@ -34,7 +34,7 @@ namespace Diagnostics.Reporters
 
         public void Report(ReporterContext context)
         {
-            var summaryTab = new List<string[]>();
+            var summaryRows = new List<string[]>();
             var summaryList = new List<IEntityTableModel>();
             var detailsTables = new List<TableBuilder<IPropertyModel>>();
 
@@ -47,18 +47,18 @@ namespace Diagnostics.Reporters
                 {
                     // The contents dump runs after each disk's WMI summary and opens the device
                     // again on its own.
-                    OutputDisk(context, drive, summary, ref summaryTab, ref summaryList, ref detailsTables);
+                    OutputDisk(context, drive, summary, ref summaryRows, ref summaryList, ref detailsTables);
                     OutputDiskContents(context, drive, outputPath);
                 }
 
-            foreach (var itemTab in summaryTab)
+            foreach (var summaryRow in summaryRows)
             {
                 // This compares references, and each row is its own array, so only the first row
                 // gets the "Disks" label and the rest continue under it.
-                if (itemTab == summaryTab.First())
-                    context.SummaryTable.AddRow(new object[] { "Disks", string.Join(", ", itemTab) });
+                if (summaryRow == summaryRows.First())
+                    context.SummaryTable.AddRow(new object[] { "Disks", string.Join(", ", summaryRow) });
                 else
-                    context.SummaryTable.AddRow(new object[] { "", string.Join(", ", itemTab) });
+                    context.SummaryTable.AddRow(new object[] { "", string.Join(", ", summaryRow) });
             }
 
             // The combined disk, partition and volume table is built before the per-object
@@ -71,7 +71,7 @@ namespace Diagnostics.Reporters
             }
         }
 
-        private static void OutputDisk(ReporterContext context, ManagementObject disk, StreamWriter summary, ref List<string[]> summaryTab,
+        private static void OutputDisk(ReporterContext context, ManagementObject disk, StreamWriter summary, ref List<string[]> summaryRows,
                                                                                                               ref List<IEntityTableModel> summaryList,
                                                                                                               ref List<TableBuilder<IPropertyModel>> detailsTables)
         {
@@ -80,11 +80,11 @@ namespace Diagnostics.Reporters
             var diskSize = ByteSize.ToString(long.TryParse(((UInt64)disk["Size"]).ToString(), out var diskSizeValue) ? diskSizeValue : 0);
             var diskModel = disk["Model"].ToString();
             var diskStatus = disk["Status"].ToString();
-            var diskRP = GetRemovalPolicy(disk);
+            var diskRemovalPolicy = GetRemovalPolicy(disk);
             var diskWriteCache = GetWriteCacheEnabled(context, disk);
 
-            summaryTab.Add(new[] { $"Disk {diskIndex}", diskSize, diskModel, $"Status: {diskStatus}" });
-            summaryList.Add(new DiskEntityModel($"Disk {diskIndex}", disk["Size"], diskModel, diskStatus, diskWriteCache, diskRP));
+            summaryRows.Add(new[] { $"Disk {diskIndex}", diskSize, diskModel, $"Status: {diskStatus}" });
+            summaryList.Add(new DiskEntityModel($"Disk {diskIndex}", disk["Size"], diskModel, diskStatus, diskWriteCache, diskRemovalPolicy));
 
             // Summary writes are best effort; a write failure does not stop table collection for
             // this disk.
@@ -93,7 +93,7 @@ namespace Diagnostics.Reporters
                 summary.WriteLine("Disk {0}:", diskIndex);
                 summary.WriteLine("\tName: {0}", diskModel);
                 summary.WriteLine("\tSize: {0}", diskSize);
-                summary.WriteLine("\tRemoval policy: {0}", diskRP);
+                summary.WriteLine("\tRemoval policy: {0}", diskRemovalPolicy);
                 summary.WriteLine("\tWrite cache: {0}", diskWriteCache);
             }
             catch
@@ -339,14 +339,14 @@ namespace Diagnostics.Reporters
 
             diskStream.Position = 0;
             
-            var RawBlock0 = new byte[blockSize];
-            diskStream.Read(RawBlock0, 0, RawBlock0.Length);
+            var driverDescriptor = new byte[blockSize];
+            diskStream.Read(driverDescriptor, 0, driverDescriptor.Length);
 
-            if (RawBlock0[0] == 'E' && RawBlock0[1] == 'R')
+            if (driverDescriptor[0] == 'E' && driverDescriptor[1] == 'R')
             {
                 // The driver descriptor stores the block size big-endian at offset 2; a zero there
                 // falls back to the sector size.
-                blockSize = SwapEndian16(BitConverter.ToUInt16(RawBlock0, 2));
+                blockSize = SwapEndian16(BitConverter.ToUInt16(driverDescriptor, 2));
 
                 if (blockSize == 0)
                     blockSize = (int)bytesPerSector;
@@ -354,15 +354,15 @@ namespace Diagnostics.Reporters
 
             // The first map entry sits in block 1, so its byte position is one block size rounded
             // up to whole sectors; 2048-byte blocks on 512-byte sectors give 2048.
-            long RawBlock0FirstBytes = RoundTo(blockSize, bytesPerSector);
-            int RawBlock0PartitionIndex = (int)(RawBlock0FirstBytes % bytesPerSector);
+            long mapEntryPosition = RoundTo(blockSize, bytesPerSector);
+            int mapEntryOffset = (int)(mapEntryPosition % bytesPerSector);
 
-            var RawBlock1 = new byte[RoundTo(blockSize, bytesPerSector)];
+            var mapEntryBlock = new byte[RoundTo(blockSize, bytesPerSector)];
 
-            diskStream.Position = RawBlock0FirstBytes;
-            diskStream.Read(RawBlock1, 0, RawBlock1.Length);
+            diskStream.Position = mapEntryPosition;
+            diskStream.Read(mapEntryBlock, 0, mapEntryBlock.Length);
 
-            if (RawBlock1[RawBlock0PartitionIndex + 0] == 'P' && RawBlock1[RawBlock0PartitionIndex + 1] == 'M')
+            if (mapEntryBlock[mapEntryOffset + 0] == 'P' && mapEntryBlock[mapEntryOffset + 1] == 'M')
             {
                 using (var layout = System.IO.File.CreateText(System.IO.Path.Combine(diskOutputFolder, "Layout-APM.txt")))
                 {
@@ -372,31 +372,31 @@ namespace Diagnostics.Reporters
 
                     // Every map entry repeats the total entry count at offset 4, big-endian like
                     // all APM fields.
-                    uint totalPartitions = SwapEndian32(BitConverter.ToUInt32(RawBlock1, RawBlock0PartitionIndex + 4));
+                    uint totalPartitions = SwapEndian32(BitConverter.ToUInt32(mapEntryBlock, mapEntryOffset + 4));
                     layout.WriteLine("Number of partitions: {0}", totalPartitions);
 
                     for (uint i = 0; i < totalPartitions; i++)
                     {
                         // Entry i lives in block i + 1, since block 0 holds the driver descriptor.
-                        RawBlock0FirstBytes = RoundTo((i + 1) * blockSize, bytesPerSector);
-                        RawBlock0PartitionIndex = (int)(RawBlock0FirstBytes % bytesPerSector);
+                        mapEntryPosition = RoundTo((i + 1) * blockSize, bytesPerSector);
+                        mapEntryOffset = (int)(mapEntryPosition % bytesPerSector);
 
-                        diskStream.Position = RawBlock0FirstBytes;
-                        diskStream.Read(RawBlock1, 0, RawBlock1.Length);
+                        diskStream.Position = mapEntryPosition;
+                        diskStream.Read(mapEntryBlock, 0, mapEntryBlock.Length);
 
-                        if (RawBlock1[RawBlock0PartitionIndex + 0] == 'P' && RawBlock1[RawBlock0PartitionIndex + 1] == 'M')
+                        if (mapEntryBlock[mapEntryOffset + 0] == 'P' && mapEntryBlock[mapEntryOffset + 1] == 'M')
                         {
                             layout.WriteLine();
                             layout.WriteLine("Partition {0}", i);
 
                             // Offsets 8 and 12 hold the start block and block count, counted in
                             // blockSize units rather than device sectors.
-                            uint partitionBlockStart = SwapEndian32(BitConverter.ToUInt32(RawBlock1, RawBlock0PartitionIndex +  8));
-                            uint partitionBlocks     = SwapEndian32(BitConverter.ToUInt32(RawBlock1, RawBlock0PartitionIndex + 12));
+                            uint partitionBlockStart = SwapEndian32(BitConverter.ToUInt32(mapEntryBlock, mapEntryOffset +  8));
+                            uint partitionBlocks     = SwapEndian32(BitConverter.ToUInt32(mapEntryBlock, mapEntryOffset + 12));
 
                             // Type here and name at offset 16 are fixed 32-byte fields padded with
                             // NULs; trailing NULs are trimmed.
-                            string partitionType = Encoding.UTF8.GetString(RawBlock1, RawBlock0PartitionIndex + 48, 32);
+                            string partitionType = Encoding.UTF8.GetString(mapEntryBlock, mapEntryOffset + 48, 32);
                             int partitionTypeTrueLength = partitionType.Length;
 
                             while (partitionTypeTrueLength > 0 && partitionType[partitionTypeTrueLength - 1] == 0)
@@ -416,7 +416,7 @@ namespace Diagnostics.Reporters
                             layout.WriteLine("\tStarting sector: {0} (0x{0:X08})", partitionBlockStart);
                             layout.WriteLine("\tNumber of sectors: {0} (0x{0:X08})", partitionBlocks);
 
-                            string partitionName = Encoding.UTF8.GetString(RawBlock1, RawBlock0PartitionIndex + 16, 32);
+                            string partitionName = Encoding.UTF8.GetString(mapEntryBlock, mapEntryOffset + 16, 32);
                             int partitionNameTrueLength = partitionName.Length;
 
                             while (partitionNameTrueLength > 0 && partitionName[partitionNameTrueLength - 1] == 0)
@@ -656,14 +656,14 @@ namespace Diagnostics.Reporters
 
             for (int i = 0; i < numberOfPartitions; i++)
             {
-                var rawPartitionEntries = ReadGptPartitionEntry(diskStream, bytesPerSector, partitionsStartingLBA, sizeOfPartitionEntry, i);
-                if (rawPartitionEntries == null)
+                var rawPartitionEntry = ReadGptPartitionEntry(diskStream, bytesPerSector, partitionsStartingLBA, sizeOfPartitionEntry, i);
+                if (rawPartitionEntry == null)
                     break;
 
                 int offset = 0;
 
                 var typeGUIDBytes = new byte[16];
-                Array.Copy(rawPartitionEntries, offset, typeGUIDBytes, 0, 16);
+                Array.Copy(rawPartitionEntry, offset, typeGUIDBytes, 0, 16);
                 var partitionType = new Guid(typeGUIDBytes);
 
                 // Unused entries carry an empty type GUID and are skipped silently; i keeps the
@@ -677,8 +677,8 @@ namespace Diagnostics.Reporters
 
                 // Entry layout: type GUID at 0, unique GUID at 16, first and last LBA (inclusive)
                 // at 32 and 40, attributes at 48, and name at 56.
-                ulong startLba = BitConverter.ToUInt64(rawPartitionEntries, offset + 32);
-                ulong endLba = BitConverter.ToUInt64(rawPartitionEntries, offset + 40);
+                ulong startLba = BitConverter.ToUInt64(rawPartitionEntry, offset + 32);
+                ulong endLba = BitConverter.ToUInt64(rawPartitionEntry, offset + 40);
                 long partitionOffset = (long)startLba * bytesPerSector;
                 long partitionSize = ((long)(endLba - startLba) + 1) * bytesPerSector;
 
@@ -686,18 +686,18 @@ namespace Diagnostics.Reporters
                 layout.WriteLine("\tSize: 0x{0:X} ({1})", partitionSize, ByteSize.ToString(partitionSize));
 
                 var partitionIDBytes = new byte[16];
-                Array.Copy(rawPartitionEntries, offset + 16, partitionIDBytes, 0, 16);
+                Array.Copy(rawPartitionEntry, offset + 16, partitionIDBytes, 0, 16);
                 var partitionID = new Guid(partitionIDBytes);
 
                 layout.WriteLine("\tPartition ID: {0:B}", partitionID);
                 layout.WriteLine("\tFirst LBA: 0x{0:X}", startLba);
                 layout.WriteLine("\tLast LBA: 0x{0:X}", endLba);
 
-                ulong attributes = BitConverter.ToUInt64(rawPartitionEntries, offset + 48);
+                ulong attributes = BitConverter.ToUInt64(rawPartitionEntry, offset + 48);
                 layout.WriteLine("\tAttributes: 0x{0:X016}", attributes);
 
                 // The name is 72 bytes of UTF-16LE, or 36 characters, cut at the first NUL.
-                string partitionName = Encoding.Unicode.GetString(rawPartitionEntries, offset + 56, 72);
+                string partitionName = Encoding.Unicode.GetString(rawPartitionEntry, offset + 56, 72);
                 int partitionNameTrueLength = 0;
 
                 while (partitionNameTrueLength < partitionName.Length)
@@ -852,26 +852,26 @@ namespace Diagnostics.Reporters
                     uint bytesPerSector = (uint)disk.Properties["BytesPerSector"].Value;
 
                     diskStream.Position = bytesPerSector;
-                    var RawBlock1 = new byte[bytesPerSector];
-                    diskStream.Read(RawBlock1, 0, RawBlock1.Length);
+                    var rawHeader = new byte[bytesPerSector];
+                    diskStream.Read(rawHeader, 0, rawHeader.Length);
 
-                    if (BitConverter.ToUInt64(RawBlock1, 0) == 0x5452415020494645L)
+                    if (BitConverter.ToUInt64(rawHeader, 0) == 0x5452415020494645L)
                     {
-                        uint numberOfPartitions = BitConverter.ToUInt32(RawBlock1, 80);
-                        uint sizeOfPartitionEntry = BitConverter.ToUInt32(RawBlock1, 84);
-                        ulong partitionsStartingLBA = BitConverter.ToUInt32(RawBlock1, 72);
+                        uint numberOfPartitions = BitConverter.ToUInt32(rawHeader, 80);
+                        uint sizeOfPartitionEntry = BitConverter.ToUInt32(rawHeader, 84);
+                        ulong partitionsStartingLBA = BitConverter.ToUInt32(rawHeader, 72);
 
                         // Bounds are checked before the values are cast to int and used as
                         // offsets.
                         if (sizeOfPartitionEntry < GptPartitionEntryMinimumSize || sizeOfPartitionEntry > int.MaxValue || i < 0 || i >= numberOfPartitions)
                             throw new InvalidDataException("Invalid GPT partition entry.");
 
-                        var rawPartitionEntries = ReadGptPartitionEntry(diskStream, bytesPerSector, (long)partitionsStartingLBA, (int)sizeOfPartitionEntry, i);
-                        if (rawPartitionEntries == null)
+                        var rawPartitionEntry = ReadGptPartitionEntry(diskStream, bytesPerSector, (long)partitionsStartingLBA, (int)sizeOfPartitionEntry, i);
+                        if (rawPartitionEntry == null)
                             throw new InvalidDataException("GPT partition entry could not be read.");
 
                         byte[] typeGUIDBytes= new byte[16];
-                        Array.Copy(rawPartitionEntries, 0, typeGUIDBytes, 0, 16);
+                        Array.Copy(rawPartitionEntry, 0, typeGUIDBytes, 0, 16);
 
                         // Returned with a leading space and parentheses, ready to append after
                         // other text.

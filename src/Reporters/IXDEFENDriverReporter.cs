@@ -31,7 +31,7 @@ namespace Diagnostics.Reporters
                 {"SOFTRAID.SYS", new string[]{"SoftRAID driver", @"\\.\SoftRAID"}},
             };
 
-            var modelsProperty = new List<DriverTableModel>();
+            var driverModels = new List<DriverTableModel>();
             foreach (var driverToQuery in driversToQuery)
             {
                 string driverFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
@@ -40,7 +40,7 @@ namespace Diagnostics.Reporters
                 // GetFileVersion returns null for a missing file, shown as "Not found", and "" for
                 // a file with no version resource.
                 var versionString = GetFileVersion(driverPath) ?? "Not found";
-                modelsProperty.Add(new DriverTableModel(
+                driverModels.Add(new DriverTableModel(
                     driverToQuery.Key,
                     driverToQuery.Value[0],
                     versionString,
@@ -53,11 +53,11 @@ namespace Diagnostics.Reporters
                     // just above for this same driver.
                     context.SummaryTable.AddRow(driverToQuery.Key, string.Join(", ",
                         "Version: " + versionString,
-                        modelsProperty.Last().Started ?? ""));
+                        driverModels.Last().Started ?? ""));
                 }
             }
 
-            context.CreateEntityTableBuilder(modelsProperty).Build();
+            context.CreateEntityTableBuilder(driverModels).Build();
         }
 
         private static bool IsDriverRunning(string driverDeviceName)

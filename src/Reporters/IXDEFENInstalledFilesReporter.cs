@@ -22,7 +22,7 @@ namespace Diagnostics.Reporters
 
         public void Report(ReporterContext context)
         {
-            var modelsProperty = new List<IEntityTableModel>();
+            var fileModels = new List<IEntityTableModel>();
 
             IEnumerable<string> programFolderPaths;
             // A 64-bit process gets both the native and the x86 program folders from
@@ -56,7 +56,7 @@ namespace Diagnostics.Reporters
 
             foreach (string baseFolderPath in programFolderPaths)
             {
-                LogInstalledFiles(ref modelsProperty, baseFolderPath);
+                LogInstalledFiles(ref fileModels, baseFolderPath);
             }
 
             // Log driver files
@@ -66,10 +66,10 @@ namespace Diagnostics.Reporters
             {
                 string driverFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.System);
                 string driverPath = Path.Combine(driverFolder, "drivers", driverName);
-                LogItem(ref modelsProperty, driverPath);
+                LogItem(ref fileModels, driverPath);
             }
 
-            context.CreateEntityTableBuilder(modelsProperty).Build();
+            context.CreateEntityTableBuilder(fileModels).Build();
         }
 
         private void LogInstalledFiles(ref List<IEntityTableModel> models, string baseFolderPath)
@@ -118,8 +118,8 @@ namespace Diagnostics.Reporters
                 var creationTime = fileInfo.CreationTimeUtc.ToString();
                 var lastWriteTime = fileInfo.LastWriteTimeUtc.ToString();
                 var versionInfo = FileVersionInfo.GetVersionInfo(fullPath);
-                var productVersion = versionInfo?.FileVersion ?? "";
-                models.Add(new IXDEFENInstalledFileModel(itemName, length, creationTime, lastWriteTime, productVersion, fullPath));
+                var fileVersion = versionInfo?.FileVersion ?? "";
+                models.Add(new IXDEFENInstalledFileModel(itemName, length, creationTime, lastWriteTime, fileVersion, fullPath));
             }
         }
     }

@@ -34,9 +34,9 @@ namespace Diagnostics.Reporters
         public void Report(ReporterContext context)
         {
             int productCountByUpgradeCodes = 0;
-            var modelsProperty = new List<IXDEFENSoftwareModel>();
+            var softwareModels = new List<IXDEFENSoftwareModel>();
             // The Windows Installer automation object is created late-bound through its ProgID.
-            var relatedProducts = (Installer)Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
+            var installer = (Installer)Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
             var productNames = new List<string>();
             foreach (var product in _productNamesByUpgradeCodes)
             {
@@ -45,24 +45,24 @@ namespace Diagnostics.Reporters
                     string upgradeCode = product.Key;
                     // RelatedProducts lists the installed product codes that share this upgrade
                     // code. An empty list means the family is not installed.
-                    var influencingProducts = relatedProducts.get_RelatedProducts(upgradeCode);
-                    if (influencingProducts.Count > 0)
+                    var relatedProducts = installer.get_RelatedProducts(upgradeCode);
+                    if (relatedProducts.Count > 0)
                     {
                         // This counts families found, not individual products.
                         productCountByUpgradeCodes += 1;
-                        foreach (string possibleProductCode in influencingProducts)
+                        foreach (string possibleProductCode in relatedProducts)
                         {
                             // Each product is read inside its own try, so one failed lookup is
                             // logged and skips only that product. The outer catch handles a
                             // failure for a whole upgrade code.
                             try
                             {
-                                var name = relatedProducts[possibleProductCode, "ProductName"];
+                                var name = installer[possibleProductCode, "ProductName"];
                                 // The names collected here feed the summary row, sorted
                                 // alphabetically and joined with commas.
                                 productNames.Add(name);
-                                modelsProperty.Add(new IXDEFENSoftwareModel(name, relatedProducts[possibleProductCode, "VersionString"],
-                                    relatedProducts[possibleProductCode, "InstallDate"], possibleProductCode));
+                                softwareModels.Add(new IXDEFENSoftwareModel(name, installer[possibleProductCode, "VersionString"],
+                                    installer[possibleProductCode, "InstallDate"], possibleProductCode));
                             }
                             catch (Exception ex)
                             {
@@ -80,7 +80,7 @@ namespace Diagnostics.Reporters
             // Summary fields
             context.SummaryTable.AddRow("IXDEFEN software", string.Join(", ", productNames.OrderBy(n => n)));
 
-            context.CreateEntityTableBuilder(modelsProperty).Build();
+            context.CreateEntityTableBuilder(softwareModels).Build();
         }
         #endregion IReporter
     }

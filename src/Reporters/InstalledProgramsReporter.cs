@@ -19,81 +19,81 @@ namespace Diagnostics.Reporters
         {
             // Each tuple holds the display name, the version (which may be null) and the scope
             // label ("All users" or "Current user").
-            var registryPaths = new List<Tuple<string, string, string>>();
+            var installedPrograms = new List<Tuple<string, string, string>>();
 
-            using (var localPlatform = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                if (localPlatform != null)
+                if (baseKey != null)
                 {
-                    using (var uninstallSubKey = localPlatform.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (var uninstallSubKey = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (uninstallSubKey != null)
                         {
-                            FindInstalledProgramsInKey(context, registryPaths, uninstallSubKey, "All users");
+                            FindInstalledProgramsInKey(context, installedPrograms, uninstallSubKey, "All users");
                         }
                     }
                 }
             }
 
-            using (var localPlatform = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                if (localPlatform != null)
+                if (baseKey != null)
                 {
-                    using (var uninstallSubKey = localPlatform.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (var uninstallSubKey = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (uninstallSubKey != null)
                         {
-                            FindInstalledProgramsInKey(context, registryPaths, uninstallSubKey, "All users");
+                            FindInstalledProgramsInKey(context, installedPrograms, uninstallSubKey, "All users");
                         }
                     }
                 }
             }
 
-            using (var localPlatform = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
             {
-                if (localPlatform != null)
+                if (baseKey != null)
                 {
-                    using (var uninstallSubKey = localPlatform.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (var uninstallSubKey = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (uninstallSubKey != null)
                         {
-                            FindInstalledProgramsInKey(context, registryPaths, uninstallSubKey, "Current user");
+                            FindInstalledProgramsInKey(context, installedPrograms, uninstallSubKey, "Current user");
                         }
                     }
                 }
             }
 
-            using (var localPlatform = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
             {
-                if (localPlatform != null)
+                if (baseKey != null)
                 {
-                    using (var uninstallSubKey = localPlatform.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (var uninstallSubKey = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (uninstallSubKey != null)
                         {
-                            FindInstalledProgramsInKey(context, registryPaths, uninstallSubKey, "Current user");
+                            FindInstalledProgramsInKey(context, installedPrograms, uninstallSubKey, "Current user");
                         }
                     }
                 }
             }
 
             // Sort the list by comparing the display name values
-            registryPaths.Sort((x, y) => x.Item1.CompareTo(y.Item1));
+            installedPrograms.Sort((x, y) => x.Item1.CompareTo(y.Item1));
 
             // A null version becomes "" here. The name is never null, because it falls back to the
             // subkey name.
             var models = new List<IEntityTableModel>();
-            foreach (var installedProgramModel in registryPaths)
+            foreach (var installedProgram in installedPrograms)
             {
-                models.Add(new InstalledProgramModel(installedProgramModel.Item1 ?? "", installedProgramModel.Item2 ?? "", installedProgramModel.Item3 ?? ""));
+                models.Add(new InstalledProgramModel(installedProgram.Item1 ?? "", installedProgram.Item2 ?? "", installedProgram.Item3 ?? ""));
             }
 
             context.CreateEntityTableBuilder(models).Build();
 
             // This second pass dumps the raw Uninstall keys of both hives with their key paths, in
             // both registry views, beside the summarised table above.
-            var addressSubKeys = new[] { @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall", @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall" };
-            var registryItemModels = RegistryOutput.OutputKeys(context, RegistryOutput.OutputOptions.IncludeKeyPathsInOutput | RegistryOutput.OutputOptions.IncludeBoth32And64Bit, addressSubKeys);
+            var uninstallKeyPaths = new[] { @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall", @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall" };
+            var registryItemModels = RegistryOutput.OutputKeys(context, RegistryOutput.OutputOptions.IncludeKeyPathsInOutput | RegistryOutput.OutputOptions.IncludeBoth32And64Bit, uninstallKeyPaths);
             OutputDetails(context, registryItemModels, "DisplayName", "-bit");
         }
 
@@ -102,7 +102,7 @@ namespace Diagnostics.Reporters
         /// the rest. A subkey that throws is logged and skipped, so the remaining subkeys are still
         /// read.
         /// </summary>
-        private static void FindInstalledProgramsInKey(ReporterContext context, List<Tuple<string, string, string>> installedProgramsInfo, RegistryKey key, string suffix)
+        private static void FindInstalledProgramsInKey(ReporterContext context, List<Tuple<string, string, string>> installedProgramsInfo, RegistryKey key, string user)
         {
             foreach (string subKeyName in key.GetSubKeyNames())
             {
@@ -118,7 +118,7 @@ namespace Diagnostics.Reporters
                             var displayName = (string)secondLevelKey.GetValue("DisplayName") ?? subKeyName;
                             var displayVersion = (string)secondLevelKey.GetValue("DisplayVersion") ?? (string)secondLevelKey.GetValue("Version");
 
-                            installedProgramsInfo.Add(new Tuple<string, string, string>(displayName, displayVersion, suffix));
+                            installedProgramsInfo.Add(new Tuple<string, string, string>(displayName, displayVersion, user));
                         }
                     }
                 }
