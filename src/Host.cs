@@ -74,7 +74,7 @@ namespace Diagnostics
                     // after it.
                     Progress?.Invoke( this, new ProgressEventArgs( i, Providers.Reporters.Length, readableName ) );
 
-                    string name = DisplayNameHelper.GetDisplayName( Providers.Reporters[i].GetType( ) );
+                    string name = DisplayNameHelper.GetDisplayName( reporter.GetType( ) );
 
                     // This is the fraction done before this reporter starts. With 28 reporters the
                     // last one reports 27/28 ≈ 0.964, and only the finally block sends 1.

@@ -25,10 +25,9 @@ namespace Diagnostics.Attributes
 
 		public static string GetHeaderName(PropertyInfo property)
 		{
-			var temp = property.GetCustomAttributes(false);
-			foreach (var attributes in temp)
+			foreach (var attribute in property.GetCustomAttributes(false))
 			{
-				if (attributes is HeaderAttribute result)
+				if (attribute is HeaderAttribute result)
 				{
 					return result.Name;
 				}

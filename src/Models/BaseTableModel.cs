@@ -13,8 +13,8 @@ namespace Diagnostics.Models
 		/// </summary>
 		public List<object> GetPropertyValues()
 		{
-			var lstProperties = GetType().GetProperties().Where(p => p.CustomAttributes.Any(attribute => attribute.AttributeType.Equals(typeof(HeaderAttribute))));
-			return lstProperties.Select(p => p.GetValue(this)).ToList();
+			return GetType().GetProperties().Where(p => p.CustomAttributes.Any(attribute => attribute.AttributeType.Equals(typeof(HeaderAttribute))))
+			                .Select(p => p.GetValue(this)).ToList();
 		}
 	}
 }

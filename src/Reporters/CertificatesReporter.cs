@@ -45,7 +45,7 @@ namespace Diagnostics.Reporters
                     var certificates = x509Store.Certificates.Cast<X509Certificate2>().ToList().OrderBy(cert => cert.FriendlyName);
 
                     var certsTable = context.CreateListTableBuilder()
-                        .SetCaption($"{store.ToString()}");
+                        .SetCaption(store.ToString());
 
                     foreach (var cert in certificates)
                     {
@@ -71,7 +71,7 @@ namespace Diagnostics.Reporters
                         // detail table gets the caption.
                         if (cert == certificates.First())
                         {
-                            detailsTable.SetCaption($"{store.ToString()} Details");
+                            detailsTable.SetCaption($"{store} Details");
                         }
 
                         detailsTables.Add(detailsTable);

@@ -38,7 +38,7 @@ namespace Diagnostics.Reporters
             var summaryList = new List<IEntityTableModel>();
             var detailsTables = new List<TableBuilder<IPropertyModel>>();
 
-            var outputPath = System.IO.Path.Combine(context.OutputPath, "Disks").ToString();
+            var outputPath = System.IO.Path.Combine(context.OutputPath, "Disks");
             Directory.CreateDirectory(outputPath);
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive"))
             using (var drives = searcher.Get())
@@ -47,7 +47,7 @@ namespace Diagnostics.Reporters
                 {
                     // The contents dump runs after each disk's WMI summary and opens the device
                     // again on its own.
-                    OutputDisk(context, drive, summary, ref summaryRows, ref summaryList, ref detailsTables);
+                    OutputDisk(context, drive, summary, summaryRows, summaryList, detailsTables);
                     OutputDiskContents(context, drive, outputPath);
                 }
 
@@ -56,14 +56,14 @@ namespace Diagnostics.Reporters
                 // This compares references, and each row is its own array, so only the first row
                 // gets the "Disks" label and the rest continue under it.
                 if (summaryRow == summaryRows.First())
-                    context.SummaryTable.AddRow(new object[] { "Disks", string.Join(", ", summaryRow) });
+                    context.SummaryTable.AddRow("Disks", string.Join(", ", summaryRow));
                 else
-                    context.SummaryTable.AddRow(new object[] { "", string.Join(", ", summaryRow) });
+                    context.SummaryTable.AddRow("", string.Join(", ", summaryRow));
             }
 
             // The combined disk, partition and volume table is built before the per-object
             // property tables, which keep collection order.
-            context.CreateEntityTableBuilder(summaryList.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(summaryList).Build();
 
             foreach (TableBuilder<IPropertyModel> table in detailsTables)
             {
@@ -71,9 +71,9 @@ namespace Diagnostics.Reporters
             }
         }
 
-        private static void OutputDisk(ReporterContext context, ManagementObject disk, StreamWriter summary, ref List<string[]> summaryRows,
-                                                                                                              ref List<IEntityTableModel> summaryList,
-                                                                                                              ref List<TableBuilder<IPropertyModel>> detailsTables)
+        private static void OutputDisk(ReporterContext context, ManagementObject disk, StreamWriter summary, List<string[]> summaryRows,
+                                                                                                              List<IEntityTableModel> summaryList,
+                                                                                                              List<TableBuilder<IPropertyModel>> detailsTables)
         {
             var diskIndex = disk["Index"].ToString();
             // WMI Size is UInt64; values above long.MaxValue fail the parse and show as 0.
@@ -101,7 +101,7 @@ namespace Diagnostics.Reporters
             }
 
             var diskDetail = OutputDetails(disk);
-            detailsTables.Add(context.CreatePropertyTableBuilder(diskDetail.Cast<IPropertyModel>()).SetCaption(disk["Caption"].ToString()));
+            detailsTables.Add(context.CreatePropertyTableBuilder(diskDetail).SetCaption(disk["Caption"].ToString()));
 
             try
             {
@@ -135,7 +135,7 @@ namespace Diagnostics.Reporters
                         // A property table is added for each partition even when its summary block
                         // failed.
                         var partitionDetail = OutputDetails(partition);
-                        detailsTables.Add(context.CreatePropertyTableBuilder(partitionDetail.Cast<IPropertyModel>()).SetCaption(partition["Caption"].ToString()));
+                        detailsTables.Add(context.CreatePropertyTableBuilder(partitionDetail).SetCaption(partition["Caption"].ToString()));
 
                         try
                         {
@@ -152,7 +152,7 @@ namespace Diagnostics.Reporters
 
                                     var volumeDetail = OutputDetails(logicalDisk);
 
-                                    detailsTables.Add(context.CreatePropertyTableBuilder(volumeDetail.Cast<IPropertyModel>()).SetCaption(logicalDisk["Name"].ToString()));
+                                    detailsTables.Add(context.CreatePropertyTableBuilder(volumeDetail).SetCaption(logicalDisk["Name"].ToString()));
                                 }
                         }
                         catch (Exception e)
@@ -660,10 +660,8 @@ namespace Diagnostics.Reporters
                 if (rawPartitionEntry == null)
                     break;
 
-                int offset = 0;
-
                 var typeGUIDBytes = new byte[16];
-                Array.Copy(rawPartitionEntry, offset, typeGUIDBytes, 0, 16);
+                Array.Copy(rawPartitionEntry, 0, typeGUIDBytes, 0, 16);
                 var partitionType = new Guid(typeGUIDBytes);
 
                 // Unused entries carry an empty type GUID and are skipped silently; i keeps the
@@ -677,8 +675,8 @@ namespace Diagnostics.Reporters
 
                 // Entry layout: type GUID at 0, unique GUID at 16, first and last LBA (inclusive)
                 // at 32 and 40, attributes at 48, and name at 56.
-                ulong startLba = BitConverter.ToUInt64(rawPartitionEntry, offset + 32);
-                ulong endLba = BitConverter.ToUInt64(rawPartitionEntry, offset + 40);
+                ulong startLba = BitConverter.ToUInt64(rawPartitionEntry, 32);
+                ulong endLba = BitConverter.ToUInt64(rawPartitionEntry, 40);
                 long partitionOffset = (long)startLba * bytesPerSector;
                 long partitionSize = ((long)(endLba - startLba) + 1) * bytesPerSector;
 
@@ -686,18 +684,18 @@ namespace Diagnostics.Reporters
                 layout.WriteLine("\tSize: 0x{0:X} ({1})", partitionSize, ByteSize.ToString(partitionSize));
 
                 var partitionIDBytes = new byte[16];
-                Array.Copy(rawPartitionEntry, offset + 16, partitionIDBytes, 0, 16);
+                Array.Copy(rawPartitionEntry, 16, partitionIDBytes, 0, 16);
                 var partitionID = new Guid(partitionIDBytes);
 
                 layout.WriteLine("\tPartition ID: {0:B}", partitionID);
                 layout.WriteLine("\tFirst LBA: 0x{0:X}", startLba);
                 layout.WriteLine("\tLast LBA: 0x{0:X}", endLba);
 
-                ulong attributes = BitConverter.ToUInt64(rawPartitionEntry, offset + 48);
+                ulong attributes = BitConverter.ToUInt64(rawPartitionEntry, 48);
                 layout.WriteLine("\tAttributes: 0x{0:X016}", attributes);
 
                 // The name is 72 bytes of UTF-16LE, or 36 characters, cut at the first NUL.
-                string partitionName = Encoding.Unicode.GetString(rawPartitionEntry, offset + 56, 72);
+                string partitionName = Encoding.Unicode.GetString(rawPartitionEntry, 56, 72);
                 int partitionNameTrueLength = 0;
 
                 while (partitionNameTrueLength < partitionName.Length)

@@ -82,11 +82,11 @@ namespace Diagnostics.Reporters
             var models = new List<DotNetModel>();
             // Sorting goes through System.Version, so the order is numeric. For example "4.10"
             // comes after "4.8", where plain text order would put it first. Duplicates are kept.
-            foreach (var version in allVersions.OrderBy(v => new Version(v)).ToList())
+            foreach (var version in allVersions.OrderBy(v => new Version(v)))
             {
                 models.Add(new DotNetModel(version));
             }
-            context.CreateEntityTableBuilder(models.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(models).Build();
         }
         #endregion IReporter
     }

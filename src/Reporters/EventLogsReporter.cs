@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 using Diagnostics.Reporters.Helpers;
 
 namespace Diagnostics.Reporters
@@ -20,8 +19,7 @@ namespace Diagnostics.Reporters
             {
                 context.CreateEntityTableBuilder(
                     EventLogHelper.GetEventLogs(query, (uint)(EventLogHelper.EventLevel.Critical | EventLogHelper.EventLevel.Error |
-                                                              EventLogHelper.EventLevel.Warning), 1000)
-                        .Cast<Models.IEntityTableModel>()).Build();
+                                                              EventLogHelper.EventLevel.Warning), 1000)).Build();
             }
             catch (Exception ex)
             {

@@ -17,7 +17,7 @@ namespace Diagnostics.Reporters
         /// </summary>
         internal static readonly string[] DriverNames =
         {
-            "MDFSYSNT.SYS", "MDPMGRNT.SYS", "MDRAID.SYS", "MDMOUNT.SYS", "MDDISK.SYS", "MDAPFS.SYS", "MDHFS.SYS", "SOFTRAID.SYS", "SRDISK.SYS", @"IXDEFENVirtualDisk.sys"
+            "MDFSYSNT.SYS", "MDPMGRNT.SYS", "MDRAID.SYS", "MDMOUNT.SYS", "MDDISK.SYS", "MDAPFS.SYS", "MDHFS.SYS", "SOFTRAID.SYS", "SRDISK.SYS", "IXDEFENVirtualDisk.sys"
         };
 
         public void Report(ReporterContext context)
@@ -56,7 +56,7 @@ namespace Diagnostics.Reporters
 
             foreach (string baseFolderPath in programFolderPaths)
             {
-                LogInstalledFiles(ref fileModels, baseFolderPath);
+                LogInstalledFiles(fileModels, baseFolderPath);
             }
 
             // Log driver files
@@ -66,40 +66,40 @@ namespace Diagnostics.Reporters
             {
                 string driverFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.System);
                 string driverPath = Path.Combine(driverFolder, "drivers", driverName);
-                LogItem(ref fileModels, driverPath);
+                LogItem(fileModels, driverPath);
             }
 
             context.CreateEntityTableBuilder(fileModels).Build();
         }
 
-        private void LogInstalledFiles(ref List<IEntityTableModel> models, string baseFolderPath)
+        private void LogInstalledFiles(List<IEntityTableModel> models, string baseFolderPath)
         {
             string sollazaFolderPath = Path.Combine(baseFolderPath, "Sollaza");
             if (Directory.Exists(sollazaFolderPath))
             {
-                LogFolderContents(ref models, sollazaFolderPath);
+                LogFolderContents(models, sollazaFolderPath);
             }
 
             string softRAIDFolderPath = Path.Combine(baseFolderPath, "SoftRAID");
             if (Directory.Exists(softRAIDFolderPath))
             {
-                LogFolderContents(ref models, softRAIDFolderPath);
+                LogFolderContents(models, softRAIDFolderPath);
             }
 
             foreach (string ixdefenSubfolderPath in Directory.EnumerateDirectories(baseFolderPath, "IXDEFEN "))
             {
-                LogFolderContents(ref models, ixdefenSubfolderPath);
+                LogFolderContents(models, ixdefenSubfolderPath);
             }
         }
 
-        private void LogFolderContents(ref List<IEntityTableModel> models, string folderPath)
+        private void LogFolderContents(List<IEntityTableModel> models, string folderPath)
         {
             // Takes every entry in the tree, recursively. Directory entries are included here but
             // LogItem skips them.
             var paths = Directory.GetFileSystemEntries(folderPath, "*", SearchOption.AllDirectories);
             foreach (var itemPath in paths)
             {
-                LogItem(ref models, itemPath);
+                LogItem(models, itemPath);
             }
         }
 
@@ -108,7 +108,7 @@ namespace Diagnostics.Reporters
         /// times and file version ("" when it has none). The times are formatted with the current
         /// culture. Non-file paths add nothing.
         /// </summary>
-        private static void LogItem(ref List<IEntityTableModel> models, string fullPath)
+        private static void LogItem(List<IEntityTableModel> models, string fullPath)
         {
             if (File.Exists(fullPath))
             {

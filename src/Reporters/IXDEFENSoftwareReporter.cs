@@ -33,7 +33,6 @@ namespace Diagnostics.Reporters
         #region IReporter
         public void Report(ReporterContext context)
         {
-            int productCountByUpgradeCodes = 0;
             var softwareModels = new List<IXDEFENSoftwareModel>();
             // The Windows Installer automation object is created late-bound through its ProgID.
             var installer = (Installer)Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
@@ -48,8 +47,6 @@ namespace Diagnostics.Reporters
                     var relatedProducts = installer.get_RelatedProducts(upgradeCode);
                     if (relatedProducts.Count > 0)
                     {
-                        // This counts families found, not individual products.
-                        productCountByUpgradeCodes += 1;
                         foreach (string possibleProductCode in relatedProducts)
                         {
                             // Each product is read inside its own try, so one failed lookup is
