@@ -6,7 +6,7 @@ using Microsoft.Win32;
 namespace Diagnostics.Reporters
 {
     [DisplayName("Registry Security")]
-    class RegistrySecurityReporter : BaseRegistryReporter, IReporter
+    class RegistrySecurityReporter : IReporter
     {
         private const string KeyPath = @"Software\IXDEFEN";
 

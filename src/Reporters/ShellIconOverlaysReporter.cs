@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace Diagnostics.Reporters
 {
     [DisplayName("Shell Icon Overlays")]
-    class ShellIconOverlaysReporter : BaseRegistryReporter, IReporter
+    class ShellIconOverlaysReporter : IReporter
     {
         private const string OverlaysKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers";
 

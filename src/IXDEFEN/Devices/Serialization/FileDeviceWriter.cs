@@ -25,6 +25,6 @@ namespace IXDEFEN.Devices.Serialization
         static string ToText( object value )
             => value is Array array
                    ? string.Join( ", ", array.Cast<object>( ) )
-                   : Convert.ToString( value ) ?? string.Empty;
+                   : Convert.ToString( value );
     }
 }
